@@ -166,16 +166,16 @@ namespace LootTrackerUpdater
             httpClient.DefaultRequestHeaders.Add("X-Github-Api-Version", "2022-11-28");
             Trace.WriteLine("Headers Added");
             Trace.WriteLine("Attempting the download connection");
-            var response = await httpClient.GetAsync(sourceUrl, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false);
-            Trace.WriteLine("Connection Started");
-            response.EnsureSuccessStatusCode();
-
-            var totalBytes = response.Content.Headers.ContentLength ?? -1;
-            Trace.WriteLine("Total Bytes: " + totalBytes);
-            var canReportProgress = totalBytes != -1;
-
             try
             {
+                var response = await httpClient.GetAsync(sourceUrl, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false);
+                Trace.WriteLine("Connection Started");
+                response.EnsureSuccessStatusCode();
+
+                var totalBytes = response.Content.Headers.ContentLength ?? -1;
+                Trace.WriteLine("Total Bytes: " + totalBytes);
+                var canReportProgress = totalBytes != -1;
+
                 await using Stream contentStream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false);
                 await using var fileStream = new FileStream(destinationPath, FileMode.Create, FileAccess.Write, FileShare.None, 8192, true);
             
