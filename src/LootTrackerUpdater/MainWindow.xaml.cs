@@ -121,11 +121,11 @@ namespace LootTrackerUpdater
             _extensionPath = extensionPath;
             try // Cast into an object
             {
-                using (var r = new StreamReader(manifestPath))
+                using (var reader = new StreamReader(manifestPath))
                 {
-                    var json = r.ReadToEnd();
-                    dynamic array = JObject.Parse(json);
-                    retVersion = array.version;
+                    var json = reader.ReadToEnd();
+                    dynamic manifest = JObject.Parse(json);
+                    retVersion = manifest.version;
                     if (retVersion == null)
                     {
 
@@ -222,14 +222,14 @@ namespace LootTrackerUpdater
 
                 DebugLog.Text += "\nDetected update file zip at: " + updateFilePath; ;
 
-                var tempDestination = destinationDirectory + "\\src";
+                var srcDestination = destinationDirectory + "\\src";
 
-                if (!Directory.Exists(tempDestination))
+                if (!Directory.Exists(srcDestination))
                 {
-                    return "\nError, could not find src folder at: " + tempDestination;
+                    return "\nError, could not find src folder at: " + srcDestination;
                 }
                 
-                DebugLog.Text += "\nDetected currently installed src folder at: " + tempDestination;
+                DebugLog.Text += "\nDetected currently installed src folder at: " + srcDestination;
 
                 using (var zipArchive = ZipFile.OpenRead(updateFilePath))
                 {
@@ -257,7 +257,7 @@ namespace LootTrackerUpdater
                     
                     DebugLog.Text += "\nFound src folder in archive";
                     
-                    var directory = new DirectoryInfo(tempDestination);
+                    var directory = new DirectoryInfo(srcDestination);
                     foreach (var file in directory.GetFiles()) file.Delete();
                     foreach (var subDirectory in directory.GetDirectories()) subDirectory.Delete(true);
                     
