@@ -11,7 +11,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Markup;
 using System.Windows.Media;
 using MahApps.Metro.Controls;
 using Microsoft.Win32;
@@ -220,7 +219,7 @@ namespace LootTrackerUpdater
                     return "\nError, could not find update file zip at: " + updateFilePath;
                 }
 
-                DebugLog.Text += "\nDetected update file zip at: " + updateFilePath; ;
+                DebugLog.Text += "\nDetected update file zip at: " + updateFilePath;
 
                 var srcDestination = destinationDirectory + "\\src";
 
@@ -296,9 +295,8 @@ namespace LootTrackerUpdater
                     
                     DebugLog.Text += "\nSuccessfully extracted archive";
                     DebugLog.Text += "\nRemoving downloaded archive for cleanup";
-
-                     //Delete update file
                 }
+                //Delete update file
                 File.Delete(updateFilePath);
                 
             } catch (Exception e) {
@@ -435,17 +433,17 @@ namespace LootTrackerUpdater
 
         private void Button_MouseEnter(object sender, MouseEventArgs e)
         {
-            if (sender is Button)
+            if (sender is Button button)
             {
-                ((Button)sender).Background = Brushes.LightGray;
+                button.Background = Brushes.LightGray;
             }
         }
 
         private void Button_MouseLeave(object sender, MouseEventArgs e)
         {
-            if (sender is Button)
+            if (sender is Button button)
             {
-                ((Button)sender).Background=Brushes.Gray;
+                button.Background = Brushes.Gray;
             }
         }
     }
